@@ -101,7 +101,7 @@ namespace NoelAlice
                 {
                     if (!(component is Sprite sprite) || !sprite.Visible) continue;
                     string path = sprite.Texture?.AtlasPath;
-                    if (path == null || !System.Linq.Enumerable.Any(Dim, p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase))) continue;
+                    if (path == null || !Dim.Any(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase))) continue;
                     // The batch begins only once a matching sprite is found, and ends only if it
                     // began.
                     if (!clearing)
