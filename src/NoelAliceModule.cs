@@ -121,8 +121,8 @@ namespace NoelAlice
                                         (sprite.Texture.Height / 2f - sprite.Origin.Y) * sprite.Scale.Y);
                         // A 32-pixel side gives a radius of 22.4; Abs keeps the size positive when
                         // the scale is negative.
-                        float radius = Math.Max(sprite.Texture.Width, sprite.Texture.Height) * HaloRadius * (float)Math.Abs(sprite.Scale.Y);
-                        g.DrawCentered(center, Color.White * HaloCut, (radius * 2f) / (float)g.Width);
+                        float radius = Math.Max(sprite.Texture.Width, sprite.Texture.Height) * HaloRadius * Math.Abs(sprite.Scale.Y);
+                        g.DrawCentered(center, Color.White * HaloCut, (radius * 2f) / g.Width);
                     }
 
                     // Draw the sprite itself into the mask (instead of hiding it), then restore its color.
