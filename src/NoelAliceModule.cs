@@ -90,9 +90,6 @@ namespace NoelAlice
         {
             if (!(scene is Level level) || !Worn()) return;
 
-            // White scaled by 0.9 has alpha 0.9, so under ClearMask an opaque pixel keeps 1 - 0.9
-            // = 0.1 of the mask's alpha.
-            Color w = Color.White * HaloCut;
             bool clearing = false;
             foreach (Entity entity in level.Entities)
             {
@@ -128,8 +125,9 @@ namespace NoelAlice
                     // Draw the sprite itself into the mask (instead of hiding it), then restore its color.
                     Color restore = sprite.Color;
                     // Render reads sprite.Color, so it is swapped only for this draw and restored
-                    // for the normal pass.
-                    sprite.Color = w;
+                    // for the normal pass. White scaled by 0.9 has alpha 0.9, so under ClearMask an
+                    // opaque pixel keeps 1 - 0.9 = 0.1 of the mask's alpha.
+                    sprite.Color = Color.White * HaloCut;
                     sprite.Render();
                     sprite.Color = restore;
                 }
